@@ -363,10 +363,27 @@ namespace EllaRa.AssetManagment
         }
 
         /// <summary>
+        /// The asset type that every file maps to through FileType2AssetType. NONE when the files
+        /// map to different types or there are no files.
+        /// </summary>
+        public static AssetTypes GetUniformAssetype(CALRINORPurchasedItemsProcess.CALRINOR_File[] files)
+        {
+            AssetTypes uniformType = AssetTypes.NONE;
+            foreach (var file in files ?? new CALRINORPurchasedItemsProcess.CALRINOR_File[0])
+            {
+                AssetTypes fileType = FileType2AssetType(file.fileType);
+                if (uniformType != AssetTypes.NONE && uniformType != fileType)
+                    return AssetTypes.NONE;
+                uniformType = fileType;
+            }
+            return uniformType;
+        }
+
+        /// <summary>
         /// Returns the "en" value even if it is empty. Otherwise it returns the first non-empty
         /// value, and "unknown" if there is none. A null array throws.
         /// </summary>
-        static string FetchLocalizedString(CALRINORProductDetailProcess.CALRINOR_LocalizedeString[] strings)
+        internal static string FetchLocalizedString(CALRINORProductDetailProcess.CALRINOR_LocalizedeString[] strings)
         {
             //If english return immediately
             foreach (var str in strings)
