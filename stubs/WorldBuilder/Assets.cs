@@ -76,17 +76,13 @@ namespace WorldBuilder.AssetManagment
 
     public class Asset
     {
-        public IAssetsProvider Provider { get; }
         public AssetMetaData MetaData { get; }
         public string Path { get; }
-        public Process LoadProcess { get; }
 
         public Asset(IAssetsProvider provider, AssetMetaData metaData, string path, Texture2D preview, string[] tags, Process unloadProcess, Process loadProcess)
         {
-            Provider = provider;
             MetaData = metaData;
             Path = path;
-            LoadProcess = loadProcess;
         }
     }
 

@@ -154,7 +154,6 @@ namespace WorldBuilder.Plugins
     [Flags]
     public enum PluginFeatureFlags : long
     {
-        None = 0,
         IsLoginCreator = 1 << 0,
         IsStartScreenCombinedLogo = 1 << 1,
         IsAssetsProvider = 1 << 2,

@@ -12,13 +12,4 @@ namespace EllaRa.BackendCalls
             m_Headers["Authorization"] = "Bearer " + CALRINORCommunicationSettings.AccessToken;
         }
     }
-
-    /// <summary>
-    /// The message field that every backend answer carries.
-    /// </summary>
-    [System.Serializable]
-    public class CALRINORResultMessageBase
-    {
-        public string message;
-    }
 }
