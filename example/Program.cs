@@ -45,7 +45,7 @@ while ((line = Console.ReadLine()) != null)
             default: Console.WriteLine("Commands: login, create-account, forgot-password, click, ui, open-project, assets, refresh, library, download, wizards, wizard, select, quit"); break;
         }
     }
-    catch (Exception e) when (e is IndexOutOfRangeException or ArgumentOutOfRangeException or FormatException or NullReferenceException or InvalidOperationException)
+    catch (Exception e)
     {
         Console.WriteLine("Can't do that now: " + e.Message);
     }
