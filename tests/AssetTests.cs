@@ -33,17 +33,27 @@ public class AssetTests : HostTests
         Run(host.AssetManagerController.RebuildUI);
 
         Assert.Equal(new[] { "Chair", "Lamp", "Poster" }, host.AssetDatabase.Assets.Select(a => a.MetaData.Name).Order());
-        Assert.True(File.Exists(Path.Combine(project, "Products", "chair.fbx")));
-        Assert.False(File.Exists(Path.Combine(project, "Products", "notes.txt")));
+        Assert.True(File.Exists(Path.Combine(project, "Products", Chair, "model.fbx")));
+        Assert.Equal("lamp model", File.ReadAllText(Path.Combine(project, "CALRINOR", Lamp + ".wba")).Trim());
+        Assert.False(File.Exists(Path.Combine(project, "Products", Notes, "notes.txt")));
         Assert.False(File.Exists(Path.Combine(project, "CALRINOR", Notes + ".wbm")));
         Assert.True(File.Exists(Path.Combine(project, "CALRINOR", Chair + ".wba")));
         Assert.Single(AssetMetaFileHelper.Load(Path.Combine(project, "CALRINOR", Poster + ".wbm")).Thumbnails);
         Assert.Null(AssetMetaFileHelper.Load(Path.Combine(project, "CALRINOR", Chair + ".wbm")).Thumbnails);
 
-        string output = Run(((WorldBuilder.Plugins.IAssetsProvider)host.Plugins.OfType<CALRINORAssetsProvider>().Single()).Refresh);
+        Action refresh = ((WorldBuilder.Plugins.IAssetsProvider)host.Plugins.OfType<CALRINORAssetsProvider>().Single()).Refresh;
+        string output = Run(refresh);
         Assert.Contains("Already downloaded: Chair", output);
-        Assert.DoesNotContain("chair.bin", output);
+        Assert.DoesNotContain("model.bin", output);
         Assert.Equal(3, host.AssetDatabase.Assets.Count);
+
+        // An import that did not finish leaves the renamed file behind; the next refresh imports again.
+        File.Delete(Path.Combine(project, "CALRINOR", Chair + ".wba"));
+        Run(refresh);
+        Assert.Equal("chair model", File.ReadAllText(Path.Combine(project, "CALRINOR", Chair + ".wba")).Trim());
+
+        host.OpenProject(NewFolder());
+        Assert.Empty(host.AssetDatabase.Assets);
     }
 
     [Fact]

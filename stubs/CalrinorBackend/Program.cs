@@ -111,7 +111,7 @@ public static class Backend
         if (get && s.Length == 3 && path.StartsWith("micro_file/file/"))
         {
             var f = Find(db["products"].SelectMany(p => p["files"].Concat(p["images"])), "guid", s[2]);
-            var file = Path.Combine(dir, "files", Path.GetFileName((string)f?["virtualPath"] ?? ""));
+            var file = Path.Combine(dir, "files", (string)f?["virtualPath"] ?? "");
             return File.Exists(file) ? (200, "OK", File.ReadAllBytes(file)) : (404, "Unknown file", null);
         }
         return (404, "Not found", null);

@@ -45,9 +45,13 @@ namespace EllaRa.AccountManagment
                 Debug.Log($"Logged in as: {result.data.data.email} with id {result.data.data.id}");
             }
             else
+            {
+                // Without tokens and a user id the login has failed, whatever the status code said.
                 Debug.LogError("CALRINOR login failed to deserialize message: " + requestResult);
+                m_Status = ProcessStatus.Failed;
+                return;
+            }
 
-            // Called even when parsing fails, so the process is still reported as a success.
             base.OnSuccess(requestResult);
         }
 

@@ -16,16 +16,15 @@ namespace EllaRa.AssetManagment
 {
     /// <summary>
     /// Asset provider that mirrors the user's shop purchases into the project. Meta files and asset
-    /// files live under the CALRINOR folder, while raw downloads land in a shared "Products/"
-    /// folder.
+    /// files live under the CALRINOR folder, while raw downloads land in a folder per product
+    /// under "Products/".
     /// </summary>
     public class CALRINORAssetsProvider : PluginBase, IAssetsProvider
     {
         private List<Asset> m_Assets = new List<Asset>();
         /// <summary>
-        /// Replaced on every refresh. OnFinishedGetItems reads this field, so a second refresh
-        /// started before the first finishes makes the earlier callback read the newer process's
-        /// items.
+        /// Replaced on every refresh. Each OnFinishedGetItems call is handed its own process, so a
+        /// second refresh started before the first finishes does not change the earlier one's items.
         /// </summary>
         private CALRINORPurchasedItemsProcess m_PurchasedItemsProcess = null;
 
@@ -61,15 +60,16 @@ namespace EllaRa.AssetManagment
 
         private void GetShopItems()
         {
-            // A new process per call, because the finished handler reads OrderItems from this
-            // field.
+            // A new process per call; the finished handler reads OrderItems from the process it
+            // is handed.
             m_PurchasedItemsProcess = new CALRINORPurchasedItemsProcess("Get Info for Purchased Items");
-            m_PurchasedItemsProcess.onFinished += OnFinishedGetItems;
+            CALRINORPurchasedItemsProcess purchasedItemsProcess = m_PurchasedItemsProcess;
+            m_PurchasedItemsProcess.onFinished += (status) => OnFinishedGetItems(status, purchasedItemsProcess);
             m_PurchasedItemsProcess.Start();
             ReferenceProvider.ProgressScreen.Show(m_PurchasedItemsProcess);
         }
 
-        private void OnFinishedGetItems(Process.ProcessStatus status)
+        private void OnFinishedGetItems(Process.ProcessStatus status, CALRINORPurchasedItemsProcess purchasedItemsProcess)
         {
             if (status != Process.ProcessStatus.Success)
             {
@@ -77,7 +77,7 @@ namespace EllaRa.AssetManagment
                 return;
             }
 
-            Debug.Log($"<color=magenta>Found {m_PurchasedItemsProcess.OrderItems.Count} product items</color>");
+            Debug.Log($"<color=magenta>Found {purchasedItemsProcess.OrderItems.Count} product items</color>");
 
             // The folder must exist before the per-item meta and asset paths below are checked.
             string assetFolderPath = Path.Combine(ReferenceProvider.Project.AssetPath, ASSET_FOLDER_NAME);
@@ -85,7 +85,7 @@ namespace EllaRa.AssetManagment
                 Directory.CreateDirectory(assetFolderPath);
 
 
-            foreach (CALRINORPurchasedItemsProcess.OrderItem item in m_PurchasedItemsProcess.OrderItems)
+            foreach (CALRINORPurchasedItemsProcess.OrderItem item in purchasedItemsProcess.OrderItems)
             {
 
                 string assetMetaPath =
@@ -99,12 +99,13 @@ namespace EllaRa.AssetManagment
                 {
                     Debug.Log($"<color=green>Already downloaded: {item.name} </color>");
                     AssetMetaData metaData = AssetMetaFileHelper.Load(assetMetaPath);
-                    if (metaData != null)
+                    // Registered only if the project load or an import has not done so already, and
+                    // kept in m_Assets so that ClearAssetList removes it on the next project load.
+                    if (metaData != null && !m_Assets.Exists(a => a.MetaData.Id == metaData.Id))
                     {
-                        // Registered with the database but not added to m_Assets, so
-                        // ClearAssetList will not remove it on the next project load.
                         Asset asset = new Asset(this, metaData, assetPath, null, null, null, new LoadLocalAssetProcess(metaData, ReferenceProvider));
                         ReferenceProvider.AssetDatabase.AddAsset(asset);
+                        m_Assets.Add(asset);
                     }
                 }
                 else
@@ -151,7 +152,7 @@ namespace EllaRa.AssetManagment
         {
             if (dependentList == null || files == null || files.Count == 0) return;
 
-            string assetFolderPath = Path.Combine(ReferenceProvider.Project.AssetPath, "Products/");
+            string assetFolderPath = Path.Combine(ReferenceProvider.Project.AssetPath, "Products/", item.productGuid);
             if (!Directory.Exists(assetFolderPath))
                 Directory.CreateDirectory(assetFolderPath);
 
@@ -165,9 +166,7 @@ namespace EllaRa.AssetManagment
                     continue;
                 }
 
-                // Only the file name is kept. Two files with the same name from different products
-                // share one path in "Products/", and the second one is skipped as already
-                // downloaded.
+                // Only the file name is kept, in the product's own folder under "Products/".
                 string fileName = Path.GetFileName(file.virtualPath);
                 string filePath = Path.Combine(assetFolderPath, fileName);
 
@@ -224,7 +223,7 @@ namespace EllaRa.AssetManagment
 
                 if (detail.images != null && detail.images.Length > 0)
                 {
-                    string assetFolderPath = Path.Combine(ReferenceProvider.Project.AssetPath, "Products/");
+                    string assetFolderPath = Path.Combine(ReferenceProvider.Project.AssetPath, "Products/", detail.guid);
                     if (!Directory.Exists(assetFolderPath))
                         Directory.CreateDirectory(assetFolderPath);
                     List<string> thumbPaths = new List<string>();
@@ -333,7 +332,7 @@ namespace EllaRa.AssetManagment
 
             if (detail.images == null) return;
 
-            string assetFolderPath = Path.Combine(ReferenceProvider.Project.AssetPath, "Products/");
+            string assetFolderPath = Path.Combine(ReferenceProvider.Project.AssetPath, "Products/", detail.guid);
             foreach (CALRINORPurchasedItemsProcess.CALRINOR_File image in detail.images)
             {
                 string fileName = Path.GetFileName(image.virtualPath);
@@ -443,7 +442,8 @@ namespace EllaRa.AssetManagment
             foreach (string filePath in allMetaFiles)
             {
                 AssetMetaData metaData = AssetMetaFileHelper.Load(filePath);
-               
+                // An unreadable meta file is passed over, so the later assets still load.
+                if (metaData == null) continue;
                 string assetPath = AssetFileHelper.GenerateAssetFilePath(project, ASSET_FOLDER_NAME, metaData);
                 // Meta files whose asset file is missing are ignored and not deleted.
                 if (!File.Exists(assetPath)) continue;
@@ -471,7 +471,7 @@ namespace EllaRa.AssetManagment
         {
             List<string> allFileName = new List<string>();
 
-            string assetFolderPath = Path.Combine(ReferenceProvider.Project.AssetPath, "Products/");
+            string assetFolderPath = Path.Combine(ReferenceProvider.Project.AssetPath, "Products/", detail.guid);
             foreach (var file in detail.files)
             {
                 var fileName = Path.GetFileName(file.virtualPath);
@@ -483,10 +483,13 @@ namespace EllaRa.AssetManagment
                     continue;
                 }
                 // Any path ending in "bin" (not only ".bin") is renamed to end in "fbx", for
-                // example "a.bin" becomes "a.fbx". File.Move throws if the target already exists.
+                // example "a.bin" becomes "a.fbx". A renamed file left by an earlier attempt is
+                // replaced by the new download.
                 if(fileOnDisk.EndsWith("bin"))
                 {
                     string newPath = fileOnDisk.Substring(0, fileOnDisk.Length - "bin".Length) + "fbx";
+                    if (File.Exists(newPath))
+                        File.Delete(newPath);
                     File.Move(fileOnDisk, newPath);
                     fileOnDisk = newPath;
                 }

@@ -61,11 +61,10 @@ namespace EllaRa.BackendCalls
                     continue;
                 }
                 string fileName = System.IO.Path.GetFileName( file.virtualPath );
-                // A ".bin" name is saved as ".fbx"; Replace changes every ".bin" in the name, not
-                // only the extension.
+                // A ".bin" name is saved as ".fbx"; only the extension changes.
                 if( fileName.EndsWith( ".bin" ) )
                 {
-                    fileName = fileName.Replace( ".bin", ".fbx" );
+                    fileName = System.IO.Path.ChangeExtension( fileName, ".fbx" );
                 }
                 // Two files with the same name overwrite each other here while both paths stay in
                 // the list.
