@@ -19,16 +19,14 @@ namespace EllaRa.AccountManagment
         {
             m_Method = MethodTypes.Post;
 
-            // The message class is named Logout, but the JSON it sends is just {"email": ...} for
-            // the reset request.
-            LogoutSendMessage message = new LogoutSendMessage();
+            ForgotPasswordSendMessage message = new ForgotPasswordSendMessage();
             message.email = email;
             
             m_Data = JsonConvert.SerializeObject(message);
         }
 
         [System.Serializable]
-        private class LogoutSendMessage
+        private class ForgotPasswordSendMessage
         {
             public string email;
         }
