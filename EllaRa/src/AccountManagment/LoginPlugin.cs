@@ -19,11 +19,7 @@ namespace EllaRa.AccountManagment
     {
         public const string IS_LOGGED_IN_PARAMETER_KEY = "calrinorIsLoggedIn";
 
-        /// <summary>
-        /// The two flags are combined by adding them. This equals a bitwise OR only while they
-        /// share no bits.
-        /// </summary>
-        public override PluginFeatureFlags Features => (PluginFeatureFlags)((long)PluginFeatureFlags.IsLoginCreator + (long)PluginFeatureFlags.IsStartScreenCombinedLogo);
+        public override PluginFeatureFlags Features => PluginFeatureFlags.IsLoginCreator | PluginFeatureFlags.IsStartScreenCombinedLogo;
 
         // Localized Filenames
         public override string LocalizationFolderName => "Localization";
