@@ -118,10 +118,7 @@ namespace EllaRa.AssetManagment
                     DownloadAllFiles(item, dependentProcessList, item.files);
 
                     CALRINORProductDetailProcess detailRequest = new CALRINORProductDetailProcess("Get Detail", item);
-                    // The item is copied to a local before the lambda captures it, so each detail
-                    // callback keeps its own product.
-                    CALRINORPurchasedItemsProcess.OrderItem localItem = item;
-                    detailRequest.onFinished += (stat) => OnFinishedGetDetail(stat, localItem, detailRequest);
+                    detailRequest.onFinished += (stat) => OnFinishedGetDetail(stat, item, detailRequest);
 
                     // The detail request waits on all downloads so that CollectFilePaths finds the
                     // files on disk. With nothing to download it runs alone.
@@ -158,9 +155,8 @@ namespace EllaRa.AssetManagment
 
             foreach (var file in files)
             {
-                // The null check is also covered by IsNullOrEmpty. An entry with no path cannot be
-                // mapped to a local file name.
-                if (file.virtualPath == null || string.IsNullOrEmpty(file.virtualPath))
+                // An entry with no path cannot be mapped to a local file name.
+                if (string.IsNullOrEmpty(file.virtualPath))
                 {
                     Debug.LogWarning($"Virtual Path for {file.originalFilename} is not defined! Skipping...");
                     continue;

@@ -55,7 +55,7 @@ namespace EllaRa.BackendCalls
             {
                 // Files without a virtual path are skipped, so the import can receive fewer files
                 // than the order lists.
-                if( file.virtualPath == null || string.IsNullOrEmpty( file.virtualPath ) )
+                if( string.IsNullOrEmpty( file.virtualPath ) )
                 {
                     UnityEngine.Debug.LogWarning( "Virtual Path for " + file.originalFilename + " is not defined! Skipping..." );
                     continue;
