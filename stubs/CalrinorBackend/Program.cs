@@ -41,77 +41,77 @@ public static class Backend
 
     static void Serve(HttpListenerContext ctx, string path)
     {
-        (int code, string msg, object data) r;
-        try { lock (gate) r = Handle(ctx.Request, path); }
-        catch (KeyNotFoundException e) { r = (400, "Missing field: " + e.Message, null); }
-        catch (JsonException) { r = (400, "Bad JSON", null); }
-        catch (Exception e) { r = (500, e.Message, null); }
+        (int code, string msg, object data) result;
+        try { lock (gate) result = Handle(ctx.Request, path); }
+        catch (KeyNotFoundException e) { result = (400, "Missing field: " + e.Message, null); }
+        catch (JsonException) { result = (400, "Bad JSON", null); }
+        catch (Exception e) { result = (500, e.Message, null); }
         var res = ctx.Response;
-        var bytes = r.data as byte[];
+        var bytes = result.data as byte[];
         res.ContentType = bytes != null ? "application/octet-stream" : "application/json";
-        bytes ??= Encoding.UTF8.GetBytes(new JObject { ["message"] = r.msg, ["data"] = (JToken)r.data }.ToString());
-        res.StatusCode = r.code;
+        bytes ??= Encoding.UTF8.GetBytes(new JObject { ["message"] = result.msg, ["data"] = (JToken)result.data }.ToString());
+        res.StatusCode = result.code;
         res.Close(bytes, true);
     }
 
-    static (int, string, object) Handle(HttpListenerRequest q, string path)
+    static (int, string, object) Handle(HttpListenerRequest request, string path)
     {
-        var s = path.Split('/');
-        var get = q.HttpMethod == "GET";
-        var auth = q.Headers["Authorization"] ?? "";
+        var parts = path.Split('/');
+        var get = request.HttpMethod == "GET";
+        var auth = request.Headers["Authorization"] ?? "";
         var token = auth.StartsWith("Bearer ") ? auth.Substring(7) : "";
         if (!get && path == "micro_auth/oauth/logout")
             return tokens.Remove(token) ? (200, "Logged out", null) : (401, "Unknown token", null);
         if (!get && path is "micro_auth/oauth/login" or "micro_auth/oauth/register" or "micro_auth/oauth/forgot-password")
         {
-            var text = new StreamReader(q.InputStream).ReadToEnd();
-            var b = text.Trim() == "" ? new JObject() : JObject.Parse(text);
-            string F(string k) => (string)b[k] ?? throw new KeyNotFoundException(k);
-            var u = Find(db["accounts"], "email", F("email"));
-            if (s[2] == "forgot-password") return u != null ? (200, "Reset mail sent", null) : (404, "Unknown email", null);
-            if (s[2] == "login")
+            var text = new StreamReader(request.InputStream).ReadToEnd();
+            var body = text.Trim() == "" ? new JObject() : JObject.Parse(text);
+            string Field(string key) => (string)body[key] ?? throw new KeyNotFoundException(key);
+            var account = Find(db["accounts"], "email", Field("email"));
+            if (parts[2] == "forgot-password") return account != null ? (200, "Reset mail sent", null) : (404, "Unknown email", null);
+            if (parts[2] == "login")
             {
-                var password = F("password");
-                if (u == null || (string)u["password"] != password) return (401, "Wrong email or password", null);
+                var password = Field("password");
+                if (account == null || (string)account["password"] != password) return (401, "Wrong email or password", null);
                 return (200, "Logged in", new JObject
                 {
-                    ["accessToken"] = NewToken(u), ["refreshToken"] = NewToken(u),
-                    ["data"] = new JObject { ["email"] = u["email"], ["id"] = u["id"] }
+                    ["accessToken"] = NewToken(account), ["refreshToken"] = NewToken(account),
+                    ["data"] = new JObject { ["email"] = account["email"], ["id"] = account["id"] }
                 });
             }
-            var a = new JObject { ["id"] = 0, ["email"] = F("email"), ["firstName"] = F("firstName"), ["lastName"] = F("lastName") };
-            var pw = F("password");
-            if (u != null) return (409, "Email already taken", null);
+            var created = new JObject { ["id"] = 0, ["email"] = Field("email"), ["firstName"] = Field("firstName"), ["lastName"] = Field("lastName") };
+            var newPassword = Field("password");
+            if (account != null) return (409, "Email already taken", null);
             var accounts = (JArray)db["accounts"];
-            a["id"] = accounts.Max(x => (int)x["id"]) + 1;
-            accounts.Add(new JObject(a) { ["password"] = pw, ["purchases"] = new JArray() });
-            return (200, "Registered", a);
+            created["id"] = accounts.Max(x => (int)x["id"]) + 1;
+            accounts.Add(new JObject(created) { ["password"] = newPassword, ["purchases"] = new JArray() });
+            return (200, "Registered", created);
         }
-        if (get && s.Length == 5 && path.StartsWith("micro_order/order/user/") && s[4] == "items")
+        if (get && parts.Length == 5 && path.StartsWith("micro_order/order/user/") && parts[4] == "items")
         {
-            if (!tokens.TryGetValue(token, out var id) || id.ToString() != s[3]) return (401, "Not authorized", null);
+            if (!tokens.TryGetValue(token, out var id) || id.ToString() != parts[3]) return (401, "Not authorized", null);
             var items = new JArray();
-            foreach (var p in Find(db["accounts"], "id", s[3])["purchases"])
+            foreach (var purchase in Find(db["accounts"], "id", parts[3])["purchases"])
             {
-                var prod = Find(db["products"], "guid", (string)p["productGuid"]);
+                var product = Find(db["products"], "guid", (string)purchase["productGuid"]);
                 items.Add(new JObject
                 {
-                    ["name"] = Find(prod["name"], "language", "en")["value"],
-                    ["productGuid"] = prod["guid"], ["lisenceGuid"] = p["lisenceGuid"],
-                    ["files"] = prod["files"], ["images"] = prod["images"]
+                    ["name"] = Find(product["name"], "language", "en")["value"],
+                    ["productGuid"] = product["guid"], ["lisenceGuid"] = purchase["lisenceGuid"],
+                    ["files"] = product["files"], ["images"] = product["images"]
                 });
             }
             return (200, "OK", items);
         }
-        if (get && s.Length == 3 && path.StartsWith("micro_product/product/"))
+        if (get && parts.Length == 3 && path.StartsWith("micro_product/product/"))
         {
-            var prod = Find(db["products"], "guid", s[2]);
-            return prod != null ? (200, "OK", prod) : (404, "Unknown product", null);
+            var product = Find(db["products"], "guid", parts[2]);
+            return product != null ? (200, "OK", product) : (404, "Unknown product", null);
         }
-        if (get && s.Length == 3 && path.StartsWith("micro_file/file/"))
+        if (get && parts.Length == 3 && path.StartsWith("micro_file/file/"))
         {
-            var f = Find(db["products"].SelectMany(p => p["files"].Concat(p["images"])), "guid", s[2]);
-            var file = Path.Combine(dir, "files", (string)f?["virtualPath"] ?? "");
+            var fileEntry = Find(db["products"].SelectMany(p => p["files"].Concat(p["images"])), "guid", parts[2]);
+            var file = Path.Combine(dir, "files", (string)fileEntry?["virtualPath"] ?? "");
             return File.Exists(file) ? (200, "OK", File.ReadAllBytes(file)) : (404, "Unknown file", null);
         }
         return (404, "Not found", null);
